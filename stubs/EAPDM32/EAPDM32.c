@@ -47,12 +47,18 @@ typedef struct Node {
 static Node *handles, *saved;
 static uintptr_t last_id;
 
+/* The link that points at the open handle h, or at NULL when h is not open. */
+static Node **handle_link(void *h)
+{
+    Node **p = &handles;
+    while (*p && (*p)->id != (uintptr_t)h)
+        p = &(*p)->next;
+    return p;
+}
+
 static Node *find_handle(void *h)
 {
-    for (Node *n = handles; n; n = n->next)
-        if (n->id == (uintptr_t)h)
-            return n;
-    return NULL;
+    return *handle_link(h);
 }
 
 static Node *find_saved(const char *queue)
@@ -192,14 +198,11 @@ uint32_t APDDM_GetDevModeW(void *h, void *dm, uint32_t *size)
 
 uint32_t APDDM_Close(void *h)
 {
-    for (Node **p = &handles; *p; p = &(*p)->next) {
-        if ((*p)->id == (uintptr_t)h) {
-            Node *n = *p;
-            *p = n->next;
-            free(n->queue);
-            free(n);
-            return ERROR_SUCCESS;
-        }
-    }
-    return ERROR_INVALID_HANDLE;
+    Node **p = handle_link(h), *n = *p;
+    if (!n)
+        return ERROR_INVALID_HANDLE;
+    *p = n->next;
+    free(n->queue);
+    free(n);
+    return ERROR_SUCCESS;
 }
