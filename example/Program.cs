@@ -53,7 +53,7 @@ namespace com.mivolix.pos.driver.example
             {
                 uint un32Command = Convert.ToUInt32(typeof(APDDM).GetField("APD_DM_" + strName).GetValue(null));
                 Console.WriteLine("APD_DM_" + strName);
-                IntPtr npValues, npNames;
+                IntPtr npValues, npNames, npData;
                 uint un32Size, un32Count, un32NameSize, un32NameCount;
                 if (Check("GetRange " + strName, apddm.GetRange(un32Command, out npValues, out un32Size, out un32Count)))
                 {
@@ -65,12 +65,12 @@ namespace com.mivolix.pos.driver.example
                             + (names ? " " + Marshal.PtrToStringUni(npNames + i * (int)un32NameSize) : ""));
                     }
                 }
-                if (Check("GetData " + strName, apddm.GetData(un32Command, out npParam, out un32Size)))
+                if (Check("GetData " + strName, apddm.GetData(un32Command, out npData, out un32Size)))
                 {
-                    uint un32Value = (uint)Marshal.ReadInt32(npParam);
+                    uint un32Value = (uint)Marshal.ReadInt32(npData);
                     bool name = Check("GetData GET_STRING_COMMAND_ID " + strName,
-                        apddm.GetData(APDDM.GET_STRING_COMMAND_ID(un32Command, un32Value), out npParam, out un32Size));
-                    Console.WriteLine("  current " + un32Value + (name ? " " + Marshal.PtrToStringUni(npParam) : ""));
+                        apddm.GetData(APDDM.GET_STRING_COMMAND_ID(un32Command, un32Value), out npData, out un32Size));
+                    Console.WriteLine("  current " + un32Value + (name ? " " + Marshal.PtrToStringUni(npData) : ""));
                 }
             }
 
