@@ -512,7 +512,7 @@ namespace com.mivolix.pos.driver
 
         private static uint MAKELONG(uint x, uint y)
         {
-            return ((uint)((x) & 0xFFFF) | ((uint)((y) & 0xFFFF)) << 16);
+            return (x & 0xFFFF) | ((y & 0xFFFF) << 16);
         }
 
 
