@@ -68,7 +68,7 @@ namespace com.mivolix.pos.driver
 
         /// <summary>
         ///   Properties for which modifications are not possible.
-        ///   For these properties, APD_DM_NOCHECKPARAM will be appended internally.
+        ///   For these properties, APD_DMM_NOCHECKPARAM will be appended internally.
         /// </summary>
         public const uint APD_DMM_NOSETPARAM = 0x10000000;
 
@@ -184,16 +184,16 @@ namespace com.mivolix.pos.driver
         //========================================================================
         //                          DC PAPERSAVE SETTINGS
         //========================================================================
-        /// <summary>Paper save off，Option: APD_DMAD_PAPERSAVE</summary>
+        /// <summary>Paper save off，Option: APD_DM_PAPERSAVE</summary>
         public const Int16 APD_DC_PAPERSAVE_NONE = 0x00000000;
 
-        /// <summary>Paper save on of top details，Option: APD_DMAD_PAPERSAVE</summary>
+        /// <summary>Paper save on of top details，Option: APD_DM_PAPERSAVE</summary>
         public const Int16 APD_DC_PAPERSAVE_TOP = 0x00000001;
 
-        /// <summary>Paper save on of last details，Option: APD_DMAD_PAPERSAVE</summary>
+        /// <summary>Paper save on of last details，Option: APD_DM_PAPERSAVE</summary>
         public const Int16 APD_DC_PAPERSAVE_BOTTOM = 0x00000002;
 
-        /// <summary>Paper save on of top and last details，Option: APD_DMAD_PAPERSAVE</summary>
+        /// <summary>Paper save on of top and last details，Option: APD_DM_PAPERSAVE</summary>
         public const Int16 APD_DC_PAPERSAVE_BOTH = 0x00000003;
 
         //========================================================================
@@ -215,10 +215,10 @@ namespace com.mivolix.pos.driver
         //========================================================================
         //                          DC AFTER CUT SETTINGS
         //========================================================================
-        /// <summary>Need to be fed after highlighting wait，Option: APD_DM_AFTER_CUT</summary>
+        /// <summary>Need to be fed after highlighting wait，Option: APD_DM_FEED_AFTER_CUT</summary>
         public const UInt16 APD_DC_AFTER_CUT_NONE = 0x00000000;
 
-        /// <summary>Not need to be fed after highlighting wait，Option: APD_DM_AFTER_CUT</summary>
+        /// <summary>Not need to be fed after highlighting wait，Option: APD_DM_FEED_AFTER_CUT</summary>
         public const UInt16 APD_DC_AFTER_CUT_ABLE = 0x00000001;
 
         //========================================================================
